@@ -34,10 +34,9 @@ namespace CLComm
 		}
 
 		[Test]
-		[ExpectedException(typeof (ApplicationException))]
 		public void InvalidInitIndexTest()
 		{
-			CL.SerialInit(100);
+			Assert.Throws<ApplicationException>(() => CL.SerialInit(100));
 		}
 
 		[Test]
@@ -60,7 +59,7 @@ namespace CLComm
 			CL.SerialInit(portNumber);
 			try
 			{
-				CL.SerialInit(portNumber);
+				new CLAllSerial().SerialInit(portNumber);
 			}
 			catch (Exception exc)
 			{
@@ -282,7 +281,7 @@ namespace CLComm
 			}
 			catch (Exception exc)
 			{
-				Assert.AreEqual("The serial reference is not valid.",exc.Message);
+				Assert.AreEqual("The CLAllSerial interface is uninitialized.",exc.Message);
 			}
 		}
 
@@ -332,7 +331,7 @@ namespace CLComm
 			}
 			catch (Exception exc)
 			{
-				Assert.AreEqual("The serial reference is not valid.",exc.Message);
+				Assert.AreEqual("The CLAllSerial interface is uninitialized.",exc.Message);
 			}
 		}
 
