@@ -1,5 +1,6 @@
 using System;
 using CLComm;
+using CXPReg;
 
 namespace Example
 {
@@ -9,6 +10,17 @@ namespace Example
         public static void Main()
         {
             SerialPort();
+            CoaXPressRegisters();
+        }
+
+        private static void CoaXPressRegisters()
+        {
+            Device device = new Device();
+            device.Open(0);
+            device.CXPWriteReg(0x4000, 0x12345678);
+            Console.WriteLine("CXPReg: board " + device.BoardNumber + ", register 0x4000 reads 0x"
+                + device.CXPReadReg(0x4000).ToString("X8"));
+            device.Close();
         }
 
         private static void SerialPort()
