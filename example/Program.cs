@@ -11,6 +11,29 @@ namespace Example
         {
             SerialPort();
             CoaXPressRegisters();
+            SequenceAcquisition();
+        }
+
+        private static void SequenceAcquisition()
+        {
+            using (ManagedSequence sequence = new ManagedSequence())
+            {
+                sequence.Open(0);
+                sequence.SetAcqFrameSize(320, 240);
+                sequence.Setup(4, 0);
+                sequence.AcqCommand(1); // start
+                sequence.WaitForSequenceDone(1000);
+                Console.WriteLine("ManagedBid: board 0, " + sequence.GetBoardInfo(1) + " x " + sequence.GetBoardInfo(2)
+                    + ", " + sequence.GetNumberOfFramesAcquired() + " frames acquired");
+                ManBufferInfo info = new ManBufferInfo();
+                for (uint n = 0; n < 4; n++)
+                {
+                    sequence.GetBufferInfo(n, info);
+                    Console.WriteLine("  buffer " + info.m_BufferNumber + ": frame " + info.m_FrameCount
+                        + " at " + info.m_TimeStamp.m_TotalSec.ToString("0.000") + " s");
+                }
+                sequence.Close();
+            }
         }
 
         private static void CoaXPressRegisters()

@@ -318,7 +318,10 @@ uint32_t BufferAcqCommand(Buffers *o, uint32_t command)
     {
         halt(o);
         o->acquired = o->overwritten = o->error = o->queue_size = o->queue_head = 0;
-        memset(o->status, 0, o->count * sizeof *o->status);
+        for (uint32_t i = 0; i < o->count; i++)
+        {
+            o->status[i] &= BI_BUF_HELD; /* the queue starts empty; holds stay */
+        }
         clock_gettime(CLOCK_MONOTONIC, &o->started);
         o->running = 1;
         o->paused = 0;

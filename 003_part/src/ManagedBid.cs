@@ -261,11 +261,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.GetBufferFlags((BufferInterface*)m_pUnmanagedSeqClass);
+			return Module1.BufferGetMinorVersion((BufferInterface*)m_pUnmanagedSeqClass);
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.GetBufferFlags((BufferInterface*)m_pUnmanagedCirClass);
+			return Module1.BufferGetMinorVersion((BufferInterface*)m_pUnmanagedCirClass);
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+
+public partial class ManagedSequence
+{
+	// Methods
+	public override unsafe void Setup(List<IntPtr> BufPtrList, uint NumberOfBuffers, uint Options)
+	{
+		fixed (IntPtr* pointers = BufPtrList.ToArray())
+		{
+			Setup((byte**)pointers, NumberOfBuffers, Options);
+		}
+	}
+	
+	public override unsafe void Setup(byte** MemPtrArray, uint NumberOfBuffers, uint Options)
+	{
+		ThrowError(Module1.SequenceSetup(m_pUnmanagedSeqClass, MemPtrArray, NumberOfBuffers, Options, 0));
+		m_NumBuffers = NumberOfBuffers;
+	}
+	
+	public override unsafe void Setup(uint NumberOfBuffers, uint Options, uint Alignment)
+	{
+		ThrowError(Module1.SequenceSetup(m_pUnmanagedSeqClass, null, NumberOfBuffers, Options, Alignment));
+		m_NumBuffers = NumberOfBuffers;
+	}
+	
+	public override void Setup(uint NumberOfBuffers, uint Options)
+	{
+		Setup(NumberOfBuffers, Options, 0);
+	}
+	
+	public override unsafe void Cleanup()
+	{
+		ThrowError(Module1.BufferCleanup((BufferInterface*)m_pUnmanagedSeqClass));
+		m_NumBuffers = 0;
+	}
+	
+	public override unsafe uint WaitForFrameDone(uint Timeout, ManBufferInfo BufInfo)
+	{
+		return WaitForFrame((BufferInterface*)m_pUnmanagedSeqClass, Timeout, BufInfo);
+	}
+	
+	public override unsafe uint WaitForSequenceDone(uint Timeout)
+	{
+		uint error;
+		error = Module1.SequenceWaitForSequenceDone(m_pUnmanagedSeqClass, Timeout);
+		if (error != WaitTimedOut)
+		{
+			ThrowError(error);
+		}
+		return error;
+	}
+	
+	public override unsafe void GetBufferInfo(uint BufferNumber, ManBufferInfo BufInfo)
+	{
+		BFBufferInfo info;
+		ThrowError(Module1.SequenceGetBufferInfo(m_pUnmanagedSeqClass, BufferNumber, &info));
+		CopyBufferInfo(&info, BufInfo);
+	}
+	
+	public override unsafe void ClearBufferInfo()
+	{
+		ThrowError(Module1.SequenceClearBufferInfo(m_pUnmanagedSeqClass));
+	}
+	
+	public override unsafe void SequenceSettings(uint StartFrame, uint NumberOfFrames)
+	{
+		ThrowError(Module1.SequenceSettings(m_pUnmanagedSeqClass, StartFrame, NumberOfFrames));
+	}
+}
