@@ -13,7 +13,7 @@ namespace ManagedBidTests
 	[TestFixture]
 	public class AcquisitionTest
 	{
-		private const uint Start = 1, Stop = 2, Abort = 3;
+		private const uint Start = 1, Stop = 2, Abort = 3, Pause = 4;
 		private const uint TimedOut = 65540, Overwritten = 65541, Aborted = 65543;
 
 		private static void OpenBoard(ManagedBufferInterface Buffers)
@@ -69,6 +69,11 @@ namespace ManagedBidTests
 				seq.ClearBufferInfo();
 				seq.GetBufferInfo(2,info);
 				Assert.AreEqual(0,info.m_FrameCount);
+				seq.ClearBuffers();
+				Assert.AreEqual(new byte[64],memory[2]);
+				seq.Cleanup();
+				exc = Assert.Throws<ManagedBFException>(() => seq.AcqCommand(Start));
+				Assert.AreEqual(65545,exc.GetErrorNumber()); // not set up
 				seq.Close();
 			}
 			foreach (GCHandle pin in pins)
@@ -140,6 +145,28 @@ namespace ManagedBidTests
 				cir.SetBufferStatus(0,0);
 				Assert.AreEqual(0,cir.GetBufferStatus(0));
 				Assert.Throws<ManagedBFException>(() => cir.SetBufferStatus(2,2));
+			}
+		}
+
+		[Test]
+		public void PauseTest()
+		{
+			using (ManagedCircular cir = new ManagedCircular())
+			{
+				OpenBoard(cir);
+				cir.Setup(2,0);
+				cir.AcqCommand(Start);
+				ManBufferInfo info = new ManBufferInfo();
+				Assert.AreEqual(0,cir.WaitForFrameDone(1000,info));
+				cir.AcqCommand(Pause);
+				Assert.True(cir.GetAcqPauseFlag());
+				uint acquired = cir.GetNumberOfFramesAcquired();
+				Thread.Sleep(30);
+				Assert.AreEqual(acquired,cir.GetNumberOfFramesAcquired());
+				cir.AcqCommand(Start);
+				Assert.False(cir.GetAcqPauseFlag());
+				Thread.Sleep(30);
+				Assert.Greater(cir.GetNumberOfFramesAcquired(),acquired);
 			}
 		}
 
