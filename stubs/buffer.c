@@ -407,19 +407,14 @@ uint32_t CircularWaitForError(Buffers *o)
     return wait_for_error(o);
 }
 
-static uint32_t get_error(Buffers *o)
+uint32_t SequenceGetError(Buffers *o)
 {
     return o->error;
 }
 
-uint32_t SequenceGetError(Buffers *o)
-{
-    return locked(get_error, o);
-}
-
 uint32_t CircularGetError(Buffers *o)
 {
-    return locked(get_error, o);
+    return o->error;
 }
 
 uint32_t SequenceSettings(Buffers *o, uint32_t start_frame, uint32_t number_of_frames)
@@ -463,39 +458,24 @@ uint32_t SequenceClearBufferInfo(Buffers *o)
     return locked(clear_info, o);
 }
 
-static uint32_t acquired(Buffers *o)
+uint32_t BufferGetNumberOfFramesAcquired(Buffers *o)
 {
     return o->acquired;
 }
 
-uint32_t BufferGetNumberOfFramesAcquired(Buffers *o)
-{
-    return locked(acquired, o);
-}
-
 uint32_t SequenceGetCurrentFrameAcquired(Buffers *o)
 {
-    return locked(acquired, o);
-}
-
-static uint32_t overwritten(Buffers *o)
-{
-    return o->overwritten;
+    return o->acquired;
 }
 
 uint32_t BufferGetNumberOfFramesOverwritten(Buffers *o)
 {
-    return locked(overwritten, o);
-}
-
-static uint32_t queue_size(Buffers *o)
-{
-    return o->queue_size;
+    return o->overwritten;
 }
 
 uint32_t BufferGetQueueSize(Buffers *o)
 {
-    return locked(queue_size, o);
+    return o->queue_size;
 }
 
 uint32_t BufferGetAcqStartFlag(Buffers *o)
