@@ -1,6 +1,6 @@
 /* Stand-in for SelsaTro's clallserial.dll (Camera Link serial API) and bfs.dll (its BF extensions):
- * one Camera Link serial port per simulated board, port index = board number, in loopback: what is
- * written is what is read back. Not the maker's code: written from the callers in 002_CLCommNET. */
+ * one Camera Link serial port per simulated board, port index = board number, and one more port with no
+ * board behind it (so without the BF extensions), all in loopback: what is written is what is read back. Not the maker's code: written from the callers in 002_CLCommNET. */
 #include <errno.h>
 #include <stdio.h>
 #include <string.h>
@@ -33,6 +33,7 @@ enum
 #define SUPPORTED_BAUD_RATES 63u /* CL_BAUDRATE_9600 .. CL_BAUDRATE_230400 */
 #define PORT_BUFFER 65536
 #define BF_READ_WAIT_MS 1000.0   /* how long clBFSerialRead waits for data to arrive */
+#define NUM_PORTS (NUM_BOARDS + 1) /* the last port belongs to no board */
 
 static const struct { int code; const char *text; } g_cl_errors[] =
 {
@@ -56,8 +57,9 @@ typedef struct Port
     pthread_cond_t arrived;
 } Port;
 
-static Port g_ports[NUM_BOARDS] =
+static Port g_ports[NUM_PORTS] =
 {
+    { .baud_rate = 1, .data_bits = 3, .parity = 2, .arrived = PTHREAD_COND_INITIALIZER },
     { .baud_rate = 1, .data_bits = 3, .parity = 2, .arrived = PTHREAD_COND_INITIALIZER },
     { .baud_rate = 1, .data_bits = 3, .parity = 2, .arrived = PTHREAD_COND_INITIALIZER }
 };
@@ -65,7 +67,7 @@ static Port g_ports[NUM_BOARDS] =
 /* the open port behind a reference, else NULL; called with g_lock held */
 static Port *port_of(void *ref)
 {
-    for (int i = 0; i < NUM_BOARDS; i++)
+    for (int i = 0; i < NUM_PORTS; i++)
     {
         if (ref == &g_ports[i] && g_ports[i].in_use)
         {
@@ -77,7 +79,7 @@ static Port *port_of(void *ref)
 
 static int port_open(uint32_t index, void **ref)
 {
-    if (index >= NUM_BOARDS)
+    if (index >= NUM_PORTS)
     {
         return CL_ERR_INVALID_INDEX;
     }
@@ -224,14 +226,14 @@ int clGetErrorText(const char *manufacturer, int code, char *text, uint32_t *siz
 
 int clGetNumPorts(uint32_t *ports)
 {
-    *ports = NUM_BOARDS;
+    *ports = NUM_PORTS;
     return CL_ERR_NO_ERR;
 }
 
 int clGetPortInfo(uint32_t index, char *manufacturer, uint32_t *name_bytes, char *port_id,
                   uint32_t *id_bytes, uint32_t *version)
 {
-    if (index >= NUM_BOARDS)
+    if (index >= NUM_PORTS)
     {
         return CL_ERR_INVALID_INDEX;
     }
@@ -321,7 +323,8 @@ int clBFSerialSettings(void *ref, uint32_t baud_rate, uint32_t data_bits, uint32
     return rc;
 }
 
-/* reads what is waiting, up to *size; waits a while for data unless a cancel is pending */
+/* reads what is waiting, up to *size; waits a while for data unless a cancel is pending, which ends
+ * the read with BFCL_WARN_SIG_CANCEL and what had arrived */
 int clBFSerialRead(void *ref, uint8_t *buffer, uint32_t *size)
 {
     pthread_mutex_lock(&g_lock);
@@ -333,13 +336,12 @@ int clBFSerialRead(void *ref, uint8_t *buffer, uint32_t *size)
            && pthread_cond_timedwait(&port->arrived, &g_lock, &deadline) != ETIMEDOUT)
     {
     }
-    if (port && port->count == 0 && port->cancel)
+    if (port && port->cancel)
     {
         port->cancel = 0;
-        *size = 0;
         rc = BFCL_WARN_SIG_CANCEL;
     }
-    else if (port)
+    if (port)
     {
         *size = *size < port->count ? *size : port->count;
         take(port, buffer, *size);

@@ -42,6 +42,17 @@ namespace CLComm
 		}
 
 		[Test]
+		public void SerialInitNonBFPortTest()
+		{
+			// port 2 belongs to no SelsaTro board
+			CL.SerialInit(2);
+			Assert.False(CL.PortIsBF);
+			CL.SerialWrite("ABC123",1000);
+			Assert.AreEqual("ABC123",CL.SerialRead(6,1000));
+			Assert.Throws<NotSupportedException>(() => CL.BFSerialRead(6));
+		}
+
+		[Test]
 		public void BFSerialSettingsTest()
 		{
 			CL.SerialInit(0);
@@ -71,8 +82,11 @@ namespace CLComm
 			uint size = (uint)buffer.Length;
 
 			CL.SerialInit(0);
+			CL.SerialWrite("ABC",1000);
 			CL.BFSerialCancelRead();
 			Assert.AreEqual(CLAllSerial.BFCLErrorCodes.BFCL_WARN_SIG_CANCEL,CL.BFSerialRead(buffer,ref size));
+			Assert.AreEqual(3,size);
+			Assert.AreEqual("ABC",System.Text.Encoding.ASCII.GetString(buffer,0,3));
 		}
 
 		[Test]

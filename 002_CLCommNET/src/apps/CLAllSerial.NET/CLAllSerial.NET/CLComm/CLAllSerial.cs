@@ -495,7 +495,12 @@ namespace CLComm
             void* serBFRefTemp;
 
             err = clBFGetSerialRef(SerialIndex, &serBFRefTemp);
-            if (0 != err)
+            if (BFCLErrorCodes.BFCL_ERROR_SERNOTFOUND == (BFCLErrorCodes)err)
+            {
+                // not a SelsaTro port: it is used without the BF extensions
+                serBFRefTemp = null;
+            }
+            else if (0 != err)
             {
                 SerialClose();
                 ThrowBFCLError((BFCLErrorCodes)err);
@@ -813,11 +818,11 @@ namespace CLComm
                 err = (BFCLErrorCodes)clBFSerialRead(m_BFSerialRefPtr, 
                                                     arrayPtr, &size);
 
-                if (BFCLErrorCodes.BF_OK == err)
+                if (BFCLErrorCodes.BF_OK == err || BFCLErrorCodes.BFCL_WARN_SIG_CANCEL == err)
                 {
                     BufferSize = size;
                 }
-                else if (BFCLErrorCodes.BFCL_WARN_SIG_CANCEL != err)
+                else
                 {
                     ThrowBFCLError(err);
                 }
