@@ -270,10 +270,10 @@ public abstract partial class ManagedBufferInterface : IDisposable
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
 	
-	public unsafe void SetGPOut(uint GP0ut, uint Val)
+	public unsafe void SetGPOut(uint GPOut, uint Val)
 	{
 		uint regId;
-		switch (GP0ut)
+		switch (GPOut)
 		{
 			case 0:
 				regId = 1482;
@@ -305,10 +305,10 @@ public abstract partial class ManagedBufferInterface : IDisposable
 		}
 	}
 	
-	public unsafe uint GetGPIn(uint GP0In)
+	public unsafe uint GetGPIn(uint GPIn)
 	{
 		uint regId;
-		switch (GP0In)
+		switch (GPIn)
 		{
 			case 0:
 				regId = 1774;
@@ -833,7 +833,7 @@ internal class UnmanagedStringMarshaler : msclr.interop.context_node_base, IDisp
 	private IntPtr _ip;
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	[Serializable]
 	internal class Exception : System.Exception
