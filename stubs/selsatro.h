@@ -1,6 +1,7 @@
 /* Stand-in for SelsaTro's native SDK (bid.dll, bfd.dll, bfs.dll, clallserial.dll, cid.dll and the
- * buffer interface behind ManagedBid's Module1) and for two of its frame grabbers, so that the .NET
- * libraries run without the maker's DLLs or boards. Not the maker's code: written from the callers.
+ * buffer interface behind ManagedBid's NativeMethods) and for two of its frame grabbers, so that
+ * the .NET libraries run without the maker's DLLs or boards. Not the maker's code: written from the
+ * callers.
  * Board 0 is a CoaXPress board with an NTG; board 1 a Camera Link board, not CXP, no NTG. */
 #ifndef SELSATRO_STANDIN_H
 #define SELSATRO_STANDIN_H

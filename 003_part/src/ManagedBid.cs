@@ -15,7 +15,7 @@ public class ManagedBFException : Exception, IDisposable
 	public unsafe ManagedBFException(uint ErrorNum)
 	{
 		BFException* exception;
-		exception = (BFException*)Module1.AllocateMemory(4);
+		exception = (BFException*)NativeMethods.AllocateMemory(4);
 		if (exception != null)
 		{
 			exception->ErrorNumber = (int)ErrorNum;
@@ -27,7 +27,7 @@ public class ManagedBFException : Exception, IDisposable
 	{
 		BFException* exception;
 		m_pUnmanagedBFException = null;
-		exception = (BFException*)Module1.AllocateMemory(4);
+		exception = (BFException*)NativeMethods.AllocateMemory(4);
 		if (exception != null)
 		{
 			exception->ErrorNumber = 0;
@@ -41,14 +41,14 @@ public class ManagedBFException : Exception, IDisposable
 		exception = m_pUnmanagedBFException;
 		if (exception != null)
 		{
-			Module1.delete(exception);
+			NativeMethods.FreeMemory(exception);
 		}
 		m_pUnmanagedBFException = null;
 	}
 	
 	public unsafe uint ShowErrorMsg()
 	{
-		return Module1.BiErrorShow(null, (uint)m_pUnmanagedBFException->ErrorNumber);
+		return NativeMethods.BiErrorShow(null, (uint)m_pUnmanagedBFException->ErrorNumber);
 	}
 	
 	public unsafe uint GetErrorNumber()
@@ -120,11 +120,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			Module1.ReleaseBuffer((BufferInterface*)m_pUnmanagedSeqClass);
+			NativeMethods.ReleaseBuffer((BufferInterface*)m_pUnmanagedSeqClass);
 		}
 		else if (m_pUnmanagedCirClass != null)
 		{
-			Module1.ReleaseBuffer((BufferInterface*)m_pUnmanagedCirClass);
+			NativeMethods.ReleaseBuffer((BufferInterface*)m_pUnmanagedCirClass);
 		}
 		else
 		{
@@ -136,11 +136,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.BufferGetBoardInfo((BufferInterface*)m_pUnmanagedSeqClass, brdInqVar);
+			return NativeMethods.BufferGetBoardInfo((BufferInterface*)m_pUnmanagedSeqClass, brdInqVar);
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.BufferGetBoardInfo((BufferInterface*)m_pUnmanagedCirClass, brdInqVar);
+			return NativeMethods.BufferGetBoardInfo((BufferInterface*)m_pUnmanagedCirClass, brdInqVar);
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
@@ -154,11 +154,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.BufferGetNumberOfFramesAcquired((BufferInterface*)m_pUnmanagedSeqClass);
+			return NativeMethods.BufferGetNumberOfFramesAcquired((BufferInterface*)m_pUnmanagedSeqClass);
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.BufferGetNumberOfFramesAcquired((BufferInterface*)m_pUnmanagedCirClass);
+			return NativeMethods.BufferGetNumberOfFramesAcquired((BufferInterface*)m_pUnmanagedCirClass);
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
@@ -167,11 +167,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.BufferGetNumberOfFramesOverwritten((BufferInterface*)m_pUnmanagedSeqClass);
+			return NativeMethods.BufferGetNumberOfFramesOverwritten((BufferInterface*)m_pUnmanagedSeqClass);
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.BufferGetNumberOfFramesOverwritten((BufferInterface*)m_pUnmanagedCirClass);
+			return NativeMethods.BufferGetNumberOfFramesOverwritten((BufferInterface*)m_pUnmanagedCirClass);
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
@@ -180,11 +180,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			Module1.ResetBuffer((BufferInterface*)m_pUnmanagedSeqClass);
+			NativeMethods.ResetBuffer((BufferInterface*)m_pUnmanagedSeqClass);
 		}
 		else if (m_pUnmanagedCirClass != null)
 		{
-			Module1.ResetBuffer((BufferInterface*)m_pUnmanagedCirClass);
+			NativeMethods.ResetBuffer((BufferInterface*)m_pUnmanagedCirClass);
 		}
 		else
 		{
@@ -196,11 +196,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.BufferGetAcqStartFlag((BufferInterface*)m_pUnmanagedSeqClass) != 0;
+			return NativeMethods.BufferGetAcqStartFlag((BufferInterface*)m_pUnmanagedSeqClass) != 0;
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.BufferGetAcqStartFlag((BufferInterface*)m_pUnmanagedCirClass) != 0;
+			return NativeMethods.BufferGetAcqStartFlag((BufferInterface*)m_pUnmanagedCirClass) != 0;
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
@@ -209,11 +209,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.BufferGetAcqStopFlag((BufferInterface*)m_pUnmanagedSeqClass) != 0;
+			return NativeMethods.BufferGetAcqStopFlag((BufferInterface*)m_pUnmanagedSeqClass) != 0;
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.BufferGetAcqStopFlag((BufferInterface*)m_pUnmanagedCirClass) != 0;
+			return NativeMethods.BufferGetAcqStopFlag((BufferInterface*)m_pUnmanagedCirClass) != 0;
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
@@ -222,11 +222,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.BufferGetAcqAbortFlag((BufferInterface*)m_pUnmanagedSeqClass) != 0;
+			return NativeMethods.BufferGetAcqAbortFlag((BufferInterface*)m_pUnmanagedSeqClass) != 0;
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.BufferGetAcqAbortFlag((BufferInterface*)m_pUnmanagedCirClass) != 0;
+			return NativeMethods.BufferGetAcqAbortFlag((BufferInterface*)m_pUnmanagedCirClass) != 0;
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
@@ -235,11 +235,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.BufferGetAcqPauseFlag((BufferInterface*)m_pUnmanagedSeqClass) != 0;
+			return NativeMethods.BufferGetAcqPauseFlag((BufferInterface*)m_pUnmanagedSeqClass) != 0;
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.BufferGetAcqPauseFlag((BufferInterface*)m_pUnmanagedCirClass) != 0;
+			return NativeMethods.BufferGetAcqPauseFlag((BufferInterface*)m_pUnmanagedCirClass) != 0;
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
@@ -248,11 +248,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.BufferGetMajorVersion((BufferInterface*)m_pUnmanagedSeqClass);
+			return NativeMethods.BufferGetMajorVersion((BufferInterface*)m_pUnmanagedSeqClass);
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.BufferGetMajorVersion((BufferInterface*)m_pUnmanagedCirClass);
+			return NativeMethods.BufferGetMajorVersion((BufferInterface*)m_pUnmanagedCirClass);
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
@@ -261,11 +261,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.BufferGetMinorVersion((BufferInterface*)m_pUnmanagedSeqClass);
+			return NativeMethods.BufferGetMinorVersion((BufferInterface*)m_pUnmanagedSeqClass);
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.BufferGetMinorVersion((BufferInterface*)m_pUnmanagedCirClass);
+			return NativeMethods.BufferGetMinorVersion((BufferInterface*)m_pUnmanagedCirClass);
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
@@ -299,7 +299,7 @@ public abstract partial class ManagedBufferInterface : IDisposable
 			default:
 				throw new ApplicationException("Unknown GPOut");
 		}
-		if (Module1.BFRegPoke(GetBoardHandleInternal(), regId, Val) != 0)
+		if (NativeMethods.BFRegPoke(GetBoardHandleInternal(), regId, Val) != 0)
 		{
 			throw new ApplicationException("Error changing GPOut");
 		}
@@ -328,17 +328,17 @@ public abstract partial class ManagedBufferInterface : IDisposable
 			default:
 				throw new ApplicationException("Unknown GPIn");
 		}
-		return Module1.BFRegPeek(GetBoardHandleInternal(), regId);
+		return NativeMethods.BFRegPeek(GetBoardHandleInternal(), regId);
 	}
 	
 	public unsafe uint BFRegPeekManaged(uint RegId)
 	{
-		return Module1.BFRegPeek(GetBoardHandleInternal(), RegId);
+		return NativeMethods.BFRegPeek(GetBoardHandleInternal(), RegId);
 	}
 	
 	public unsafe void BFRegPokeManaged(uint RegId, uint Value)
 	{
-		if (Module1.BFRegPoke(GetBoardHandleInternal(), RegId, Value) != 0)
+		if (NativeMethods.BFRegPoke(GetBoardHandleInternal(), RegId, Value) != 0)
 		{
 			throw new ApplicationException("Illegal frame grabber register ID, " + RegId + ".");
 		}
@@ -348,11 +348,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		void*** boardHandle;
 		boardHandle = GetBoardHandleInternal();
-		if (Module1.BFIsKbnCXP(boardHandle) == 0)
+		if (NativeMethods.BFIsKbnCXP(boardHandle) == 0)
 		{
 			throw new ApplicationException("CoaXPress specific functions " + "may only be used with CoaXPress boards.");
 		}
-		if (Module1.BFCXPWriteReg(boardHandle, 255, Address, Value) != 0)
+		if (NativeMethods.BFCXPWriteReg(boardHandle, 255, Address, Value) != 0)
 		{
 			throw new ApplicationException("Error writing a register on " + "the CoaXPress device.");
 		}
@@ -363,7 +363,7 @@ public abstract partial class ManagedBufferInterface : IDisposable
 		uint error;
 		if (m_pUnmanagedSeqClass != null)
 		{
-			error = Module1.SequenceWaitForError(m_pUnmanagedSeqClass);
+			error = NativeMethods.SequenceWaitForError(m_pUnmanagedSeqClass);
 			if (error == 65539)
 			{
 				return 0;
@@ -372,7 +372,7 @@ public abstract partial class ManagedBufferInterface : IDisposable
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			error = Module1.CircularWaitForError(m_pUnmanagedCirClass);
+			error = NativeMethods.CircularWaitForError(m_pUnmanagedCirClass);
 			if (error == 65542)
 			{
 				return 0;
@@ -386,11 +386,11 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			return Module1.SequenceGetError(m_pUnmanagedSeqClass);
+			return NativeMethods.SequenceGetError(m_pUnmanagedSeqClass);
 		}
 		if (m_pUnmanagedCirClass != null)
 		{
-			return Module1.CircularGetError(m_pUnmanagedCirClass);
+			return NativeMethods.CircularGetError(m_pUnmanagedCirClass);
 		}
 		throw new ApplicationException("A unmanaged sequence or " + "circular instance could not be found.");
 	}
@@ -398,7 +398,7 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	public unsafe void SetExposureControl(double ExposurePeriod, double LineFramePeriod, uint TriggerMode, bool AssertedHigh, uint OutputSignal)
 	{
 		uint result;
-		result = Module1.CiConExposureControlSet(GetBoardHandleInternal(), ExposurePeriod, LineFramePeriod, TriggerMode, AssertedHigh ? 1 : 0, OutputSignal);
+		result = NativeMethods.CiConExposureControlSet(GetBoardHandleInternal(), ExposurePeriod, LineFramePeriod, TriggerMode, AssertedHigh ? 1 : 0, OutputSignal);
 		switch (result)
 		{
 			case 0:
@@ -417,7 +417,7 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	
 	public unsafe void SetAcqFrameSize(uint XSize, uint YSize)
 	{
-		if (Module1.CiAqFrameSize(GetBoardHandleInternal(), XSize, YSize, 0) != 0)
+		if (NativeMethods.CiAqFrameSize(GetBoardHandleInternal(), XSize, YSize, 0) != 0)
 		{
 			throw new ApplicationException("Frame size can not be changed");
 		}
@@ -479,14 +479,14 @@ public partial class ManagedSequence : ManagedBufferInterface
 			SequenceInterface* memory;
 			SequenceInterface* sequence;
 			bool initialized;
-			memory = (SequenceInterface*)Module1.AllocateMemory(768);
+			memory = (SequenceInterface*)NativeMethods.AllocateMemory(768);
 			initialized = false;
 			sequence = null;
 			try
 			{
 				if (memory != null)
 				{
-					sequence = Module1.ConstructSequence(memory);
+					sequence = NativeMethods.ConstructSequence(memory);
 				}
 				initialized = true;
 			}
@@ -494,7 +494,7 @@ public partial class ManagedSequence : ManagedBufferInterface
 			{
 				if (!initialized)
 				{
-					Module1.delete(memory);
+					NativeMethods.FreeMemory(memory);
 				}
 			}
 			m_pUnmanagedSeqClass = sequence;
@@ -515,8 +515,8 @@ public partial class ManagedSequence : ManagedBufferInterface
 		sequence = m_pUnmanagedSeqClass;
 		if (sequence != null)
 		{
-			Module1.ResetSequenceHandle(sequence);
-			Module1.delete(sequence);
+			NativeMethods.ResetSequenceHandle(sequence);
+			NativeMethods.FreeMemory(sequence);
 		}
 		m_pUnmanagedSeqClass = null;
 		m_NumBuffers = 0;
@@ -537,7 +537,7 @@ public partial class ManagedSequence : ManagedBufferInterface
 	
 	public override unsafe uint GetCurrentFrameAcquired()
 	{
-		return Module1.SequenceGetCurrentFrameAcquired(m_pUnmanagedSeqClass);
+		return NativeMethods.SequenceGetCurrentFrameAcquired(m_pUnmanagedSeqClass);
 	}
 	
 	public override uint GetBufferQueueSize()
@@ -588,14 +588,14 @@ public partial class ManagedCircular : ManagedBufferInterface
 			CircularInterface* memory;
 			CircularInterface* circular;
 			bool initialized;
-			memory = (CircularInterface*)Module1.AllocateMemory(768);
+			memory = (CircularInterface*)NativeMethods.AllocateMemory(768);
 			initialized = false;
 			circular = null;
 			try
 			{
 				if (memory != null)
 				{
-					circular = Module1.ConstructCircular(memory);
+					circular = NativeMethods.ConstructCircular(memory);
 				}
 				initialized = true;
 			}
@@ -603,7 +603,7 @@ public partial class ManagedCircular : ManagedBufferInterface
 			{
 				if (!initialized)
 				{
-					Module1.delete(memory);
+					NativeMethods.FreeMemory(memory);
 				}
 			}
 			m_pUnmanagedCirClass = circular;
@@ -625,8 +625,8 @@ public partial class ManagedCircular : ManagedBufferInterface
 		circular = m_pUnmanagedCirClass;
 		if (circular != null)
 		{
-			Module1.ResetCircularHandle(circular);
-			Module1.delete(circular);
+			NativeMethods.ResetCircularHandle(circular);
+			NativeMethods.FreeMemory(circular);
 		}
 		m_pUnmanagedCirClass = null;
 	}
@@ -670,7 +670,7 @@ public partial class ManagedCircular : ManagedBufferInterface
 	
 	public override unsafe uint GetBufferQueueSize()
 	{
-		return Module1.BufferGetQueueSize((BufferInterface*)m_pUnmanagedCirClass);
+		return NativeMethods.BufferGetQueueSize((BufferInterface*)m_pUnmanagedCirClass);
 	}
 	
 	[HandleProcessCorruptedStateExceptions]
@@ -768,7 +768,7 @@ internal class NativeMemoryHandle : msclr.interop.context_node_base, IDisposable
 	{
 		if (disposing)
 		{
-			Module1.FreeMemory(_ptr);
+			NativeMethods.FreeMemory(_ptr);
 		}
 		else
 		{
@@ -784,7 +784,7 @@ internal class NativeMemoryHandle : msclr.interop.context_node_base, IDisposable
 	
 	private unsafe void ReleasePointer()
 	{
-		Module1.FreeMemory(_ptr);
+		NativeMethods.FreeMemory(_ptr);
 	}
 	
 	// Fields

@@ -7,11 +7,11 @@ public abstract partial class ManagedBufferInterface
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			ThrowError(Module1.BufferOpen((BufferInterface*)m_pUnmanagedSeqClass, BoardNumber));
+			ThrowError(NativeMethods.BufferOpen((BufferInterface*)m_pUnmanagedSeqClass, BoardNumber));
 		}
 		else if (m_pUnmanagedCirClass != null)
 		{
-			ThrowError(Module1.BufferOpen((BufferInterface*)m_pUnmanagedCirClass, BoardNumber));
+			ThrowError(NativeMethods.BufferOpen((BufferInterface*)m_pUnmanagedCirClass, BoardNumber));
 		}
 		else
 		{
@@ -24,11 +24,11 @@ public abstract partial class ManagedBufferInterface
 	{
 		if (m_pUnmanagedSeqClass != null)
 		{
-			ThrowError(Module1.BufferAcqCommand((BufferInterface*)m_pUnmanagedSeqClass, Command));
+			ThrowError(NativeMethods.BufferAcqCommand((BufferInterface*)m_pUnmanagedSeqClass, Command));
 		}
 		else if (m_pUnmanagedCirClass != null)
 		{
-			ThrowError(Module1.BufferAcqCommand((BufferInterface*)m_pUnmanagedCirClass, Command));
+			ThrowError(NativeMethods.BufferAcqCommand((BufferInterface*)m_pUnmanagedCirClass, Command));
 		}
 		else
 		{
@@ -40,7 +40,7 @@ public abstract partial class ManagedBufferInterface
 	{
 		if (m_pBFRegLookupTable != null)
 		{
-			Module1.delete(m_pBFRegLookupTable);
+			NativeMethods.FreeMemory(m_pBFRegLookupTable);
 		}
 		m_pBFRegLookupTable = null;
 	}
@@ -58,7 +58,7 @@ public abstract partial class ManagedBufferInterface
 	{
 		BFBufferInfo info;
 		uint error;
-		error = Module1.BufferWaitForFrameDone(Buffer, Timeout, &info);
+		error = NativeMethods.BufferWaitForFrameDone(Buffer, Timeout, &info);
 		if (error != WaitTimedOut)
 		{
 			ThrowError(error);

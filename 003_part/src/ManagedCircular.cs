@@ -14,13 +14,13 @@ public partial class ManagedCircular
 	
 	public override unsafe void Setup(byte** MemPtrArray, uint NumberOfBuffers, uint Options)
 	{
-		ThrowError(Module1.CircularSetup(m_pUnmanagedCirClass, MemPtrArray, NumberOfBuffers, Options, 0, m_ErrorMode));
+		ThrowError(NativeMethods.CircularSetup(m_pUnmanagedCirClass, MemPtrArray, NumberOfBuffers, Options, 0, m_ErrorMode));
 		m_NumBuffers = NumberOfBuffers;
 	}
 	
 	public override unsafe void Setup(uint NumberOfBuffers, uint Options, uint Alignment)
 	{
-		ThrowError(Module1.CircularSetup(m_pUnmanagedCirClass, null, NumberOfBuffers, Options, Alignment, m_ErrorMode));
+		ThrowError(NativeMethods.CircularSetup(m_pUnmanagedCirClass, null, NumberOfBuffers, Options, Alignment, m_ErrorMode));
 		m_NumBuffers = NumberOfBuffers;
 	}
 	
@@ -31,7 +31,7 @@ public partial class ManagedCircular
 	
 	public override unsafe void Cleanup()
 	{
-		ThrowError(Module1.BufferCleanup((BufferInterface*)m_pUnmanagedCirClass));
+		ThrowError(NativeMethods.BufferCleanup((BufferInterface*)m_pUnmanagedCirClass));
 		m_NumBuffers = 0;
 	}
 	
@@ -43,7 +43,7 @@ public partial class ManagedCircular
 	// Status: 0 available, 2 held
 	public override unsafe uint SetBufferStatus(uint BufferNumber, uint Status)
 	{
-		ThrowError(Module1.CircularSetBufferStatus(m_pUnmanagedCirClass, BufferNumber, Status));
+		ThrowError(NativeMethods.CircularSetBufferStatus(m_pUnmanagedCirClass, BufferNumber, Status));
 		return 0;
 	}
 	
@@ -51,7 +51,7 @@ public partial class ManagedCircular
 	public override unsafe uint GetBufferStatus(uint BufferNumber)
 	{
 		uint status;
-		ThrowError(Module1.CircularGetBufferStatus(m_pUnmanagedCirClass, BufferNumber, &status));
+		ThrowError(NativeMethods.CircularGetBufferStatus(m_pUnmanagedCirClass, BufferNumber, &status));
 		return status;
 	}
 }

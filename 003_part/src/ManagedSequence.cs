@@ -14,13 +14,13 @@ public partial class ManagedSequence
 	
 	public override unsafe void Setup(byte** MemPtrArray, uint NumberOfBuffers, uint Options)
 	{
-		ThrowError(Module1.SequenceSetup(m_pUnmanagedSeqClass, MemPtrArray, NumberOfBuffers, Options, 0));
+		ThrowError(NativeMethods.SequenceSetup(m_pUnmanagedSeqClass, MemPtrArray, NumberOfBuffers, Options, 0));
 		m_NumBuffers = NumberOfBuffers;
 	}
 	
 	public override unsafe void Setup(uint NumberOfBuffers, uint Options, uint Alignment)
 	{
-		ThrowError(Module1.SequenceSetup(m_pUnmanagedSeqClass, null, NumberOfBuffers, Options, Alignment));
+		ThrowError(NativeMethods.SequenceSetup(m_pUnmanagedSeqClass, null, NumberOfBuffers, Options, Alignment));
 		m_NumBuffers = NumberOfBuffers;
 	}
 	
@@ -31,7 +31,7 @@ public partial class ManagedSequence
 	
 	public override unsafe void Cleanup()
 	{
-		ThrowError(Module1.BufferCleanup((BufferInterface*)m_pUnmanagedSeqClass));
+		ThrowError(NativeMethods.BufferCleanup((BufferInterface*)m_pUnmanagedSeqClass));
 		m_NumBuffers = 0;
 	}
 	
@@ -43,7 +43,7 @@ public partial class ManagedSequence
 	public override unsafe uint WaitForSequenceDone(uint Timeout)
 	{
 		uint error;
-		error = Module1.SequenceWaitForSequenceDone(m_pUnmanagedSeqClass, Timeout);
+		error = NativeMethods.SequenceWaitForSequenceDone(m_pUnmanagedSeqClass, Timeout);
 		if (error != WaitTimedOut)
 		{
 			ThrowError(error);
@@ -54,17 +54,17 @@ public partial class ManagedSequence
 	public override unsafe void GetBufferInfo(uint BufferNumber, ManBufferInfo BufInfo)
 	{
 		BFBufferInfo info;
-		ThrowError(Module1.SequenceGetBufferInfo(m_pUnmanagedSeqClass, BufferNumber, &info));
+		ThrowError(NativeMethods.SequenceGetBufferInfo(m_pUnmanagedSeqClass, BufferNumber, &info));
 		CopyBufferInfo(&info, BufInfo);
 	}
 	
 	public override unsafe void ClearBufferInfo()
 	{
-		ThrowError(Module1.SequenceClearBufferInfo(m_pUnmanagedSeqClass));
+		ThrowError(NativeMethods.SequenceClearBufferInfo(m_pUnmanagedSeqClass));
 	}
 	
 	public override unsafe void SequenceSettings(uint StartFrame, uint NumberOfFrames)
 	{
-		ThrowError(Module1.SequenceSettings(m_pUnmanagedSeqClass, StartFrame, NumberOfFrames));
+		ThrowError(NativeMethods.SequenceSettings(m_pUnmanagedSeqClass, StartFrame, NumberOfFrames));
 	}
 }

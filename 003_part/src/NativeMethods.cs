@@ -1,18 +1,13 @@
 using System;
 using System.Runtime.InteropServices;
 
-// The native side of the C++/CLI original: memory in C# with Marshal, everything else imported
+// The native side: memory in C# with Marshal, everything else imported
 // from the SDK (bid.dll, bfd.dll, cid.dll) and its buffer interface (bufferinterface.dll).
-internal static class Module1
+internal static class NativeMethods
 {
 	public static unsafe void* AllocateMemory(int Size)
 	{
 		return Marshal.AllocHGlobal(Size).ToPointer();
-	}
-
-	public static unsafe void delete(void* Memory)
-	{
-		Marshal.FreeHGlobal(new IntPtr(Memory));
 	}
 
 	public static unsafe void FreeMemory(void* Memory)
