@@ -14,8 +14,7 @@ public class ManagedBFException : Exception, IDisposable
 	// Methods
 	public unsafe ManagedBFException(uint ErrorNum)
 	{
-		BFException* exception;
-		exception = (BFException*)NativeMethods.AllocateMemory(4);
+		BFException* exception = (BFException*)NativeMethods.AllocateMemory(4);
 		if (exception != null)
 		{
 			exception->ErrorNumber = (int)ErrorNum;
@@ -25,9 +24,7 @@ public class ManagedBFException : Exception, IDisposable
 	
 	public unsafe ManagedBFException()
 	{
-		BFException* exception;
-		m_pUnmanagedBFException = null;
-		exception = (BFException*)NativeMethods.AllocateMemory(4);
+		BFException* exception = (BFException*)NativeMethods.AllocateMemory(4);
 		if (exception != null)
 		{
 			exception->ErrorNumber = 0;
@@ -37,11 +34,9 @@ public class ManagedBFException : Exception, IDisposable
 	
 	private unsafe void ReleaseUnmanagedException()
 	{
-		BFException* exception;
-		exception = m_pUnmanagedBFException;
-		if (exception != null)
+		if (m_pUnmanagedBFException != null)
 		{
-			NativeMethods.FreeMemory(exception);
+			NativeMethods.FreeMemory(m_pUnmanagedBFException);
 		}
 		m_pUnmanagedBFException = null;
 	}
@@ -346,8 +341,7 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	
 	public unsafe void CXPWriteReg(uint Address, uint Value)
 	{
-		void*** boardHandle;
-		boardHandle = GetBoardHandleInternal();
+		void*** boardHandle = GetBoardHandleInternal();
 		if (NativeMethods.BFIsKbnCXP(boardHandle) == 0)
 		{
 			throw new ApplicationException("CoaXPress specific functions " + "may only be used with CoaXPress boards.");
@@ -397,8 +391,7 @@ public abstract partial class ManagedBufferInterface : IDisposable
 	
 	public unsafe void SetExposureControl(double ExposurePeriod, double LineFramePeriod, uint TriggerMode, bool AssertedHigh, uint OutputSignal)
 	{
-		uint result;
-		result = NativeMethods.CiConExposureControlSet(GetBoardHandleInternal(), ExposurePeriod, LineFramePeriod, TriggerMode, AssertedHigh ? 1 : 0, OutputSignal);
+		uint result = NativeMethods.CiConExposureControlSet(GetBoardHandleInternal(), ExposurePeriod, LineFramePeriod, TriggerMode, AssertedHigh ? 1 : 0, OutputSignal);
 		switch (result)
 		{
 			case 0:
@@ -472,16 +465,12 @@ public partial class ManagedSequence : ManagedBufferInterface
 	// Methods
 	public unsafe ManagedSequence()
 	{
-		bool constructed;
-		constructed = false;
+		bool constructed = false;
 		try
 		{
-			SequenceInterface* memory;
-			SequenceInterface* sequence;
-			bool initialized;
-			memory = (SequenceInterface*)NativeMethods.AllocateMemory(768);
-			initialized = false;
-			sequence = null;
+			SequenceInterface* memory = (SequenceInterface*)NativeMethods.AllocateMemory(768);
+			bool initialized = false;
+			SequenceInterface* sequence = null;
 			try
 			{
 				if (memory != null)
@@ -511,12 +500,10 @@ public partial class ManagedSequence : ManagedBufferInterface
 	
 	private unsafe void ReleaseSequence()
 	{
-		SequenceInterface* sequence;
-		sequence = m_pUnmanagedSeqClass;
-		if (sequence != null)
+		if (m_pUnmanagedSeqClass != null)
 		{
-			NativeMethods.ResetSequenceHandle(sequence);
-			NativeMethods.FreeMemory(sequence);
+			NativeMethods.ResetSequenceHandle(m_pUnmanagedSeqClass);
+			NativeMethods.FreeMemory(m_pUnmanagedSeqClass);
 		}
 		m_pUnmanagedSeqClass = null;
 		m_NumBuffers = 0;
@@ -530,9 +517,7 @@ public partial class ManagedSequence : ManagedBufferInterface
 	
 	public override uint WaitForFrameDone(uint Timeout)
 	{
-		ManBufferInfo bufferInfo;
-		bufferInfo = new ManBufferInfo();
-		return WaitForFrameDone(Timeout, bufferInfo);
+		return WaitForFrameDone(Timeout, new ManBufferInfo());
 	}
 	
 	public override unsafe uint GetCurrentFrameAcquired()
@@ -581,16 +566,12 @@ public partial class ManagedCircular : ManagedBufferInterface
 	// Methods
 	public unsafe ManagedCircular()
 	{
-		bool constructed;
-		constructed = false;
+		bool constructed = false;
 		try
 		{
-			CircularInterface* memory;
-			CircularInterface* circular;
-			bool initialized;
-			memory = (CircularInterface*)NativeMethods.AllocateMemory(768);
-			initialized = false;
-			circular = null;
+			CircularInterface* memory = (CircularInterface*)NativeMethods.AllocateMemory(768);
+			bool initialized = false;
+			CircularInterface* circular = null;
 			try
 			{
 				if (memory != null)
@@ -621,12 +602,10 @@ public partial class ManagedCircular : ManagedBufferInterface
 	
 	private unsafe void ReleaseCircular()
 	{
-		CircularInterface* circular;
-		circular = m_pUnmanagedCirClass;
-		if (circular != null)
+		if (m_pUnmanagedCirClass != null)
 		{
-			NativeMethods.ResetCircularHandle(circular);
-			NativeMethods.FreeMemory(circular);
+			NativeMethods.ResetCircularHandle(m_pUnmanagedCirClass);
+			NativeMethods.FreeMemory(m_pUnmanagedCirClass);
 		}
 		m_pUnmanagedCirClass = null;
 	}
@@ -643,9 +622,7 @@ public partial class ManagedCircular : ManagedBufferInterface
 	
 	public override uint WaitForFrameDone(uint Timeout)
 	{
-		ManBufferInfo bufferInfo;
-		bufferInfo = new ManBufferInfo();
-		return WaitForFrameDone(Timeout, bufferInfo);
+		return WaitForFrameDone(Timeout, new ManBufferInfo());
 	}
 	
 	public override void GetBufferInfo(uint BufferNumber, ManBufferInfo BufInfo)
@@ -743,10 +720,9 @@ namespace msclr
 			
 			private void CleanUp()
 			{
-				IDisposable disposable;
 				foreach (object item in _clean_up_list)
 				{
-					disposable = item as IDisposable;
+					IDisposable disposable = item as IDisposable;
 					if (disposable != null)
 					{
 						disposable.Dispose();
@@ -796,23 +772,14 @@ internal class UnmanagedStringMarshaler : msclr.interop.context_node_base, IDisp
 	// Methods
 	public unsafe UnmanagedStringMarshaler(char** _to_object, string _from_object)
 	{
-		IntPtr intptr;
-		intptr = Marshal.StringToHGlobalUni(_from_object);
-		_ip = intptr;
-		*_to_object = ((char*)_ip.ToPointer());
+		_ip = Marshal.StringToHGlobalUni(_from_object);
+		*_to_object = (char*)_ip.ToPointer();
 	}
 	
 	[HandleProcessCorruptedStateExceptions]
 	protected virtual void Dispose(bool disposing)
 	{
-		if (disposing)
-		{
-			FreeString();
-		}
-		else
-		{
-			FreeString();
-		}
+		FreeString();
 	}
 	
 	public void Dispose()
@@ -878,7 +845,7 @@ namespace CrtImplementationDetails
 		// Methods
 		protected ModuleLoadExceptionHandlerException(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
-			NestedException = ((System.Exception)info.GetValue("NestedException", typeof(System.Exception)));
+			NestedException = (System.Exception)info.GetValue("NestedException", typeof(System.Exception));
 		}
 		
 		public ModuleLoadExceptionHandlerException(string message, System.Exception innerException, System.Exception nestedException) : base(message, innerException)
@@ -888,25 +855,25 @@ namespace CrtImplementationDetails
 		
 		public override string ToString()
 		{
-			string exceptioninfo1;
-			string exceptioninfo2;
+			string innerExceptionInfo;
+			string nestedExceptionInfo;
 			if (InnerException != null)
 			{
-				exceptioninfo2 = InnerException.ToString();
+				innerExceptionInfo = InnerException.ToString();
 			}
 			else
 			{
-				exceptioninfo2 = string.Empty;
+				innerExceptionInfo = string.Empty;
 			}
 			if (NestedException != null)
 			{
-				exceptioninfo1 = NestedException.ToString();
+				nestedExceptionInfo = NestedException.ToString();
 			}
 			else
 			{
-				exceptioninfo1 = string.Empty;
+				nestedExceptionInfo = string.Empty;
 			}
-			return string.Format("\n{0}: {1}\n--- Start of primary exception ---\n{2}\n--- End of primary exception ---\n\n--- Start of nested exception ---\n{3}\n--- End of nested exception ---\n", new object[] { GetType(), ((Message == null) ? string.Empty : Message), ((exceptioninfo2 == null) ? string.Empty : exceptioninfo2), ((exceptioninfo1 == null) ? string.Empty : exceptioninfo1) });
+			return string.Format(formatString, GetType(), Message, innerExceptionInfo, nestedExceptionInfo);
 		}
 		
 		[SecurityCritical]
@@ -921,7 +888,6 @@ namespace CrtImplementationDetails
 		{
 			get
 			{
-				
 				return _NestedException;
 			}
 			
@@ -942,12 +908,10 @@ namespace CrtImplementationDetails
 		[SecuritySafeCritical]
 		internal void AddHandler(EventHandler handler)
 		{
-			bool lockTaken;
-			lockTaken = false;
+			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
-				RuntimeHelpers.PrepareConstrainedRegions();
 				Monitor.Enter(@lock, ref lockTaken);
 				RuntimeHelpers.PrepareDelegate(handler);
 				Push(handler);
@@ -974,12 +938,10 @@ namespace CrtImplementationDetails
 		{
 			IEnumerator enumerator;
 			IDisposable disposable;
-			bool lockTaken;
-			lockTaken = false;
+			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
-				RuntimeHelpers.PrepareConstrainedRegions();
 				Monitor.Enter(@lock, ref lockTaken);
 				{
 					enumerator = GetEnumerator();
@@ -992,7 +954,7 @@ namespace CrtImplementationDetails
 					}
 					finally
 					{
-						disposable = (object)enumerator as IDisposable;
+						disposable = enumerator as IDisposable;
 						if (disposable != null)
 						{
 							disposable.Dispose();
@@ -1012,8 +974,7 @@ namespace CrtImplementationDetails
 		[SecuritySafeCritical]
 		private ModuleUninitializer()
 		{
-			EventHandler eventhandler;
-			eventhandler = new EventHandler(SingletonDomainUnload);
+			EventHandler eventhandler = new EventHandler(SingletonDomainUnload);
 			AppDomain.CurrentDomain.DomainUnload += eventhandler;
 			AppDomain.CurrentDomain.ProcessExit += eventhandler;
 		}
