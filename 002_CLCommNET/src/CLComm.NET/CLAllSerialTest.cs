@@ -229,34 +229,34 @@ namespace CLComm
 		[Test]
 		public void GetPortInfoTest()
 		{
-			string myDriverVersion = "";
-			string myPortDescription = "";
-			string testPortDescrip="";
+			string myManufacturerName = "";
+			string myPortID = "";
+			string testPortID="";
 
-			uint myPortCaps = 0;
+			uint myVersion = 0;
 			uint numPorts = CLAllSerial.GetNumPorts();
 			for (uint i = 0; i < numPorts; i++)
 			{
-				CLAllSerial.GetPortInfo(i, ref myDriverVersion, ref myPortDescription,ref myPortCaps);
-				Assert.AreEqual("SelsaTro, Inc.",myDriverVersion);
-				testPortDescrip ="";
-				testPortDescrip="Port #"+i;
-				Assert.AreEqual(testPortDescrip,myPortDescription);
-				Assert.AreEqual(3,myPortCaps);		
+				CLAllSerial.GetPortInfo(i, ref myManufacturerName, ref myPortID,ref myVersion);
+				Assert.AreEqual("SelsaTro, Inc.",myManufacturerName);
+				testPortID ="";
+				testPortID="Port #"+i;
+				Assert.AreEqual(testPortID,myPortID);
+				Assert.AreEqual(3,myVersion);		
 			}
 		}
 
 		[Test]
 		public void GetPortInfoInvalidIndexTest()
 		{
-			string myDriverVersion = "";
-			string myPortDescription = "";
+			string myManufacturerName = "";
+			string myPortID = "";
 
-			uint myPortCaps = 0;
+			uint myVersion = 0;
 
 			try
 			{
-				CLAllSerial.GetPortInfo(100, ref myDriverVersion, ref myPortDescription,ref myPortCaps);
+				CLAllSerial.GetPortInfo(100, ref myManufacturerName, ref myPortID,ref myVersion);
 			}
 			catch (Exception exc)
 			{
