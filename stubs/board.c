@@ -1,6 +1,6 @@
 /* Stand-in for SelsaTro's bid.dll, bfd.dll and cid.dll board functions: the two simulated boards,
  * their register files, CXP register space, NTG and frame size, and the SDK's error table.
- * Not the maker's code: written from the callers in 001_CXPReg and 003_part. */
+ * Not the maker's code: written from the callers in CXPReg and ManagedBid. */
 #include <stdio.h>
 #include <string.h>
 #include <uchar.h>

@@ -1,7 +1,7 @@
 /* Stand-in for the native buffer interface behind ManagedBid's NativeMethods (bufferinterface.dll):
  * sequence and circular objects built in the 768 bytes that ManagedBid.cs allocates, with the board
  * handle first, and a thread per object that delivers frames at a steady period once started.
- * Not the maker's code: written from the callers in 003_part. */
+ * Not the maker's code: written from the callers in ManagedBid. */
 #include <errno.h>
 #include <stdlib.h>
 #include <string.h>

@@ -1,7 +1,7 @@
 /* Stand-in for SelsaTro's clallserial.dll (Camera Link serial API) and bfs.dll (its BF extensions):
  * one Camera Link serial port per simulated board, port index = board number, and one more port with no
  * board behind it (so without the BF extensions), all in loopback: what is written is what is read back.
- * Not the maker's code: written from the callers in 002_CLCommNET. */
+ * Not the maker's code: written from the callers in CLCommNET. */
 #include <errno.h>
 #include <stdio.h>
 #include <string.h>
