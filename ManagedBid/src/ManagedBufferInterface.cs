@@ -57,8 +57,7 @@ public abstract partial class ManagedBufferInterface
 	protected static unsafe uint WaitForFrame(BufferInterface* Buffer, uint Timeout, ManBufferInfo BufInfo)
 	{
 		BFBufferInfo info;
-		uint error;
-		error = NativeMethods.BufferWaitForFrameDone(Buffer, Timeout, &info);
+		uint error = NativeMethods.BufferWaitForFrameDone(Buffer, Timeout, &info);
 		if (error != WaitTimedOut)
 		{
 			ThrowError(error);

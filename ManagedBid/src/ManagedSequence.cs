@@ -42,8 +42,7 @@ public partial class ManagedSequence
 	
 	public override unsafe uint WaitForSequenceDone(uint Timeout)
 	{
-		uint error;
-		error = NativeMethods.SequenceWaitForSequenceDone(m_pUnmanagedSeqClass, Timeout);
+		uint error = NativeMethods.SequenceWaitForSequenceDone(m_pUnmanagedSeqClass, Timeout);
 		if (error != WaitTimedOut)
 		{
 			ThrowError(error);
